@@ -33,7 +33,7 @@ namespace GraveFramework
         static readonly InjectedTracker Tracker = new InjectedTracker();
 
         /// <summary>
-        /// Injection goes through the tracker because register records each id with Tracker.Add,
+        /// Injection goes through the tracker because onAdd records each id with Tracker.Add,
         /// and Reload uses those ids to strip exactly what was injected.
         /// </summary>
         static void Postfix() => Tracker.RunOnce(Apply);
@@ -63,10 +63,10 @@ namespace GraveFramework
             bool added = false;
 
             ContentInjector.ScanFolder<GraveyardOrbit.ModCatalog.ModDef>(
-                hotFolder: "NewMods", discovered: ModDiscovery.Current, fileSuffix: "mods",
-                exists: byId.ContainsKey,
+                tag: "NewMods", mods: ModDiscovery.Current, folderName: "mods",
+                alreadyExists: byId.ContainsKey,
                 build: BuildFromJson,
-                register: (def, id) =>
+                onAdd: (def, id) =>
                 {
                     all.Add(def);
                     // The indexer overwrites rather than throwing, so _byId always ends up holding

@@ -137,6 +137,8 @@ namespace GraveFramework
         }
     }
 
+    internal enum LoadOutcome { Injected, Skipped, Rejected }
+
     /// <summary>
     /// Collects outcomes across all ScanFolder calls; entries build up until Reset is called.
     /// </summary>

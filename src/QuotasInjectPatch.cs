@@ -24,10 +24,10 @@ namespace GraveFramework
         static void Apply()
         {
             ContentInjector.ScanFolder<GraveyardOrbit.QuotaDef>(
-                hotFolder: "NewQuotas", discovered: ModDiscovery.Current, fileSuffix: "quotas",
-                exists: id => GraveyardOrbit.QuotaCatalog.All.Any(q => q.id == id),
+                tag: "NewQuotas", mods: ModDiscovery.Current, folderName: "quotas",
+                alreadyExists: id => GraveyardOrbit.QuotaCatalog.All.Any(q => q.id == id),
                 build: BuildFromJson,
-                register: (def, id) =>
+                onAdd: (def, id) =>
                 {
                     GraveyardOrbit.QuotaCatalog.All.Add(def);
                     Tracker.Add(id);
