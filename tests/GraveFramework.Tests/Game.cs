@@ -21,6 +21,7 @@ namespace GraveFramework.Tests
         public static readonly string PluginsDir = (string)typeof(ModDiscovery)
             .GetMethod("FindPluginsDir", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
         static readonly StringWriter Out = new StringWriter();
+        public const string BaseBooster = @"{""id"": ""base_booster"", ""rarity"": ""gold"", ""stats"": {""armor"": 2, ""speed"": 0.5}}";
 
         public readonly string BootLog;
         public readonly Dictionary<string, string[]> BootIds;
@@ -34,7 +35,7 @@ namespace GraveFramework.Tests
                 ""material_id"": ""ice"", ""reward_meta"": ""core"", ""reward_meta_count"": 2, ""reward_roll"": true}");
             Write("BaseMod", "content/anomalies/a.json", @"{""id"": ""base_anomaly"", ""name"": ""Base Pulse"", ""effectSecs"": 6,
                 ""params"": {""damage"": 9, ""rate"": 1.5}}");
-            Write("BaseMod", "content/boosters/b.json", @"{""id"": ""base_booster"", ""rarity"": ""gold"", ""stats"": {""armor"": 2, ""speed"": 0.5}}");
+            Write("BaseMod", "content/boosters/b.json", BaseBooster);
             Write("BaseMod", "content/mods/m.json", @"{""id"": ""base_mod"", ""name"": ""Base Cutter"", ""row"": 3, ""col"": 1, ""parents"": [""drill_head""],
                 ""price"": {""ore"": 5}, ""params"": {""dmg"": 3, ""element"": ""ice"", ""on"": true}}");
             Write("AlphaMod", "content/boosters/rare.json", @"{""id"": ""alpha_rare"", ""rarity"": ""rare""}");

@@ -176,7 +176,7 @@ namespace GraveFramework.Tests
             finally
             {
                 Game.Delete("LateMod");
-                Game.Write("BaseMod", "content/boosters/b.json", @"{""id"": ""base_booster"", ""rarity"": ""gold"", ""stats"": {""armor"": 2, ""speed"": 0.5}}");
+                Game.Write("BaseMod", "content/boosters/b.json", Game.BaseBooster);
                 Plugin.ReloadAll();
             }
         }
