@@ -117,7 +117,7 @@ static class Program
 
     static void Print(VisualElement e, int depth)
     {
-        string text = e is Button b ? b.text : TextOf(e);
+        string text = e is Label label ? label.text : (e as Button)?.text;
         Console.WriteLine(new string(' ', 2 * depth) + e.GetType().Name
                           + (e.name != null ? " #" + e.name : "") + (text != null ? $" \"{text}\"" : ""));
         foreach (var child in e.Children()) Print(child, depth + 1);
