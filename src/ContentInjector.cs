@@ -260,8 +260,8 @@ namespace GraveFramework
 
         public static void Reload() => Tracker.Reload(ids =>
         {
-            var all = (System.Collections.Generic.List<GraveyardOrbit.AnomalyDef>)AllField.GetValue(null);
-            var byId = (System.Collections.Generic.Dictionary<string, GraveyardOrbit.AnomalyDef>)ByIdField.GetValue(null);
+            var all = (List<GraveyardOrbit.AnomalyDef>)AllField.GetValue(null);
+            var byId = (Dictionary<string, GraveyardOrbit.AnomalyDef>)ByIdField.GetValue(null);
             // All three stores are cleared. An id left in _byId would make Apply skip it as
             // already existing.
             all.RemoveAll(a => ids.Contains(a.id));
@@ -274,8 +274,8 @@ namespace GraveFramework
 
         private static void Apply()
         {
-            var all = (System.Collections.Generic.List<GraveyardOrbit.AnomalyDef>)AllField.GetValue(null);
-            var byId = (System.Collections.Generic.Dictionary<string, GraveyardOrbit.AnomalyDef>)ByIdField.GetValue(null);
+            var all = (List<GraveyardOrbit.AnomalyDef>)AllField.GetValue(null);
+            var byId = (Dictionary<string, GraveyardOrbit.AnomalyDef>)ByIdField.GetValue(null);
 
             // alreadyExists checks _byId, so an id that matches a built-in anomaly is Skipped.
             ContentInjector.ScanFolder("NewAnomalies", ModDiscovery.Current,
@@ -357,18 +357,18 @@ namespace GraveFramework
         /// </summary>
         public static void Reload() => Tracker.Reload(ids =>
         {
-            var all = (System.Collections.Generic.List<GraveyardOrbit.BoosterDef>)AllField.GetValue(null);
+            var all = (List<GraveyardOrbit.BoosterDef>)AllField.GetValue(null);
             all.RemoveAll(b => ids.Contains(b.id));
         }, Apply);
 
         private static void Apply()
         {
-            var all = (System.Collections.Generic.List<GraveyardOrbit.BoosterDef>)AllField.GetValue(null);
+            var all = (List<GraveyardOrbit.BoosterDef>)AllField.GetValue(null);
             // The existence check compares ids ordinally and case-sensitively against every
             // booster in _all.
             ContentInjector.ScanFolder("NewBoosters", ModDiscovery.Current,
                 "boosters",
-                id => System.Linq.Enumerable.Any(all, b => b.id == id),
+                id => all.Any(b => b.id == id),
                 BuildFromJson,
                 (def, id) =>
                 {
@@ -447,7 +447,7 @@ namespace GraveFramework
         {
             var all = (List<GraveyardOrbit.ModCatalog.ModDef>)AllField.GetValue(null);
             var byId = (Dictionary<string, GraveyardOrbit.ModCatalog.ModDef>)ByIdField.GetValue(null);
-            all.RemoveAll(d => System.Linq.Enumerable.Contains(ids, d.id));
+            all.RemoveAll(d => ids.Contains(d.id));
             foreach (var id in ids) byId.Remove(id);
         }
 

@@ -19,7 +19,7 @@ namespace GraveFramework
         /// <summary>
         /// Only ids recorded by Tracker.Add are removed, so the game's own quotas survive a reload.
         /// </summary>
-        public static void Reload() => Tracker.Reload(ids => GraveyardOrbit.QuotaCatalog.All.RemoveAll(q => System.Linq.Enumerable.Contains(ids, q.id)), Apply);
+        public static void Reload() => Tracker.Reload(ids => GraveyardOrbit.QuotaCatalog.All.RemoveAll(q => ids.Contains(q.id)), Apply);
 
         static void Apply()
         {
@@ -42,7 +42,7 @@ namespace GraveFramework
 
             // TryParse is case-sensitive, fails on a null goal and also accepts numeric strings. A
             // failing goal skips the quota.
-            if (!System.Enum.TryParse(goal, out GraveyardOrbit.QuotaGoal g))
+            if (!Enum.TryParse(goal, out GraveyardOrbit.QuotaGoal g))
             {
                 Plugin.Log.LogError($"NewQuotas: '{id}' has unknown goal '{goal}', skipping.");
                 return null;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using GraveyardOrbit;
@@ -88,7 +89,7 @@ namespace GraveFramework.Tests
                 Assert.Contains("NewMods: 'nameless_mod' invalid (no name)", log);
                 Assert.Contains("mods: RuleB 'nameless_mod' rejected: failed validation", log);
                 Assert.DoesNotContain(QuotaCatalog.All, q => q.id == "bad_goal");
-                Assert.Single(Game.Private<System.Collections.Generic.List<BoosterDef>>(typeof(BoosterCatalog), "_all"), b => b.id == "overclock");
+                Assert.Single(Game.Private<List<BoosterDef>>(typeof(BoosterCatalog), "_all"), b => b.id == "overclock");
             }
             finally
             {
