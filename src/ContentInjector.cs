@@ -403,10 +403,7 @@ namespace GraveFramework
             return def;
         }
     }
-}
 
-namespace GraveFramework
-{
     /// <summary>
     /// Runs after the game's EnsureLoaded, so mod defs are appended to a catalog that already holds
     /// its own content.
