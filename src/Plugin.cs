@@ -28,8 +28,8 @@ namespace GraveFramework
             Log.LogInfo("Press RELOAD MODS on the main menu's Mods page to hot-reload mod content (structures/mods/boosters/anomalies/quotas/parts) without restarting.");
         }
 
-        float _awakeTime;
-        bool _awakeTimeSet;
+        float _firstUpdateTime;
+        bool _firstUpdateTimeSet;
         bool _bootReportPrinted;
         const float BootReportDelaySecs = 2f;
 
@@ -39,9 +39,9 @@ namespace GraveFramework
             // The start time is taken on the first Update rather than in Awake.
             // realtimeSinceStartup ignores timeScale, so the report appears about 2 s after the
             // first frame even if the game is paused.
-            if (!_awakeTimeSet) { _awakeTimeSet = true; _awakeTime = Time.realtimeSinceStartup; }
+            if (!_firstUpdateTimeSet) { _firstUpdateTimeSet = true; _firstUpdateTime = Time.realtimeSinceStartup; }
             if (_bootReportPrinted) return;
-            if (Time.realtimeSinceStartup - _awakeTime < BootReportDelaySecs) return;
+            if (Time.realtimeSinceStartup - _firstUpdateTime < BootReportDelaySecs) return;
 
             _bootReportPrinted = true;
             Log.LogInfo(LoadReport.BuildReportText());
